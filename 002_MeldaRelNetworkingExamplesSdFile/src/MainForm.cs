@@ -129,7 +129,7 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 			// 
 			sd.SynchronizingObject = this;
 			sd.Closed += new System.EventHandler(this.sd_Closed);
-			sd.Disconnected += new System.EventHandler<DisconnectedEventArgs>(this.sd_Disconnected);
+			sd.Disconnected += new DisconnectedEventHandler(this.sd_Disconnected);
 			sd.Connected += new System.EventHandler(this.sd_Connected);
 			sd.Opened += new System.EventHandler(this.sd_Opened);
 			// 
