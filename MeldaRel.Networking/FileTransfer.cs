@@ -31,7 +31,7 @@ namespace MeldaRel.Networking
 	[Serializable]
 	public class FileTransfer
 	{
-		private const int ChunkSize = 4096;
+		private const int ChunkSize = 1024;
 
 		private readonly Guid id = Guid.NewGuid();
 		private readonly string fileName;

@@ -18,7 +18,7 @@ namespace MeldaRel.Networking
 			Button cancelButton = new Button();
 			label.AutoSize = true;
 			label.Location = new Point(8, 12);
-			label.Text = "Shared dictionary URL (tcp://HOST:PORT to connect, server://HOST:PORT to serve):";
+			label.Text = "Shared dictionary URL (tcp://HOST:PORT or server://HOST:PORT):";
 			urlTextBox.Location = new Point(8, 36);
 			urlTextBox.Size = new Size(424, 20);
 			urlTextBox.Text = url;
