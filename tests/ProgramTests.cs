@@ -41,7 +41,7 @@ public class ProgramTests : IDisposable
 	}
 
 	[Fact]
-	public void Dictmon_opens_the_url_given_at_start_and_lists_the_entries_live()
+	public void Dictmon_opens_the_url_given_at_start_lists_the_entries_live_and_closes()
 	{
 		string address = Pump.Address();
 		SharedDictionary server = Server(address);
@@ -58,7 +58,9 @@ public class ProgramTests : IDisposable
 			{
 				if (list.Items.Count == 1 && Row(list, 0)[1] == "hello" && status.Text == "Connected to tcp://" + address)
 					server["/greeting"] = "changed";
-				if (list.Items.Count == 1 && Row(list, 0).SequenceEqual(new[] { "/greeting", "changed", server.Id.ToString() }))
+				else if (list.Items.Count == 1 && Row(list, 0).SequenceEqual(new[] { "/greeting", "changed", server.Id.ToString() }))
+					Pump.Call(inspector, "closeButton_Click", inspector, EventArgs.Empty);
+				else if (list.Items.Count == 0 && status.Text.EndsWith("it was closed on request."))
 					failure = null;
 				if (failure == null || DateTime.Now > end)
 				{
