@@ -151,13 +151,14 @@ namespace MeldaRel.Networking
 				}
 				SetStatus(FileTransferStatus.Completed);
 			}
-			catch (IOException)
+			catch (Exception error)
 			{
-				SetStatus(FileTransferStatus.Cancelled);
-			}
-			catch (UnauthorizedAccessException)
-			{
-				SetStatus(FileTransferStatus.Cancelled);
+				// A failed write cancels the transfer. So does a failed event handler (one whose
+				// list row is gone, say), which is not called again.
+				lock (this)
+					status = FileTransferStatus.Cancelled;
+				if (error is IOException || error is UnauthorizedAccessException)
+					Raise(StatusChanged);
 			}
 		}
 

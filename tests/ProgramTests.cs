@@ -134,9 +134,11 @@ public class ProgramTests : IDisposable
 		Assert.Equal(content, File.ReadAllBytes(downloaded));
 		Assert.True(Pump.Field<ToolBarButton>(client, "downloadToolBarButton").Enabled);
 
-		// Delete takes the entry out of every swapper.
+		// Delete takes the entry out of every swapper, even while it is downloaded again.
+		download.SaveAs(downloaded);
 		Pump.Call(client, "Delete");
 		Pump.Until(() => serverList.Items.Count == 0 && clientList.Items.Count == 0, "the deletion reaches both swappers");
+		Pump.Until(() => download.Status == FileTransferStatus.Cancelled, "the download stops");
 
 		server.Close();
 		Pump.Until(() => Pump.Field<StatusBar>(client, "statusBar1").Text == "Not Connected", "the client sees the server go");
