@@ -151,14 +151,13 @@ namespace MeldaRel.Networking
 				}
 				SetStatus(FileTransferStatus.Completed);
 			}
-			catch (Exception error)
+			catch (IOException)
 			{
-				// A failed write cancels the transfer. So does a failed event handler (one whose
-				// list row is gone, say), which is not called again.
-				lock (this)
-					status = FileTransferStatus.Cancelled;
-				if (error is IOException || error is UnauthorizedAccessException)
-					Raise(StatusChanged);
+				SetStatus(FileTransferStatus.Cancelled);
+			}
+			catch (UnauthorizedAccessException)
+			{
+				SetStatus(FileTransferStatus.Cancelled);
 			}
 		}
 

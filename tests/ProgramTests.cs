@@ -138,7 +138,7 @@ public class ProgramTests : IDisposable
 		download.SaveAs(downloaded);
 		Pump.Call(client, "Delete");
 		Pump.Until(() => serverList.Items.Count == 0 && clientList.Items.Count == 0, "the deletion reaches both swappers");
-		Pump.Until(() => download.Status == FileTransferStatus.Cancelled, "the download stops");
+		Pump.Until(() => download.Status == FileTransferStatus.Completed, "the download goes on without its row");
 
 		server.Close();
 		Pump.Until(() => Pump.Field<StatusBar>(client, "statusBar1").Text == "Not Connected", "the client sees the server go");

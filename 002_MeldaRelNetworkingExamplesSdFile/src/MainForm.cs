@@ -675,6 +675,9 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 		private void FileTransfer_Progress(object sender, System.EventArgs e)
 		{
 			ListViewTagData tag = GetListViewTagData(sender as FileTransfer);
+			// A deleted transfer has no row left to update.
+			if (tag == null)
+				return;
 			// Index 4 is the Progress column; sub-item order follows DescribeFileTransfer and the
 			// column headers.
 			tag.ListViewItem.SubItems[4].Text = GetFileTransferProgressText(tag.FileTransfer);
@@ -683,6 +686,8 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 		private void FileTransfer_StatusChanged(object sender, System.EventArgs e)
 		{
 			ListViewTagData tag = GetListViewTagData(sender as FileTransfer);
+			if (tag == null)
+				return;
 			// Index 3 is the Status column. A status change can alter which buttons apply, so they
 			// are re-evaluated.
 			tag.ListViewItem.SubItems[3].Text = GetFileTransferStatusText(tag.FileTransfer);
