@@ -156,6 +156,12 @@ public class ProgramTests : IDisposable
 		Pump.Until(() => Pump.Field<long>(publisher, "inTotalPackets") >= 3 && Pump.Field<long>(mirror, "outTotalPackets") >= 3, "packets come back from the mirror");
 		Assert.True(Pump.Field<long>(publisher, "outTotalPackets") >= 3);
 		Assert.Equal(100 * Pump.Field<long>(publisher, "inTotalPackets"), Pump.Field<long>(publisher, "inTotalBytes"));
+		// A second's packet counts are its rates, beside its byte counts.
+		Pump.Until(() => Pump.Field<long>(publisher, "outRatePackets") >= 2 && Pump.Field<long>(publisher, "inRatePackets") >= 2, "packets within a second");
+		long sent = Pump.Field<long>(publisher, "outRatePackets"), received = Pump.Field<long>(publisher, "inRatePackets");
+		Pump.Call(publisher, "rateTimer_Tick", publisher, EventArgs.Empty);
+		Assert.Equal(sent.ToString(), Pump.Field<ListView>(publisher, "outgoingListView").Items[0].SubItems[2].Text);
+		Assert.Equal(received.ToString(), Pump.Field<ListView>(publisher, "incomingListView").Items[0].SubItems[2].Text);
 
 		bool troubleshooter = false;
 		Pump.WhenShown("Shared Dictionary Troubleshooter", delegate(Form box)

@@ -530,16 +530,15 @@ namespace MeldaRel.Networking.Examples.SdPerfMon
 			outgoingListView.BeginUpdate();
 			
 			outgoingListView.Items[0].SubItems[1].Text = outTotalPackets.ToString();
-			// The zero check keeps a quiet second from dividing by zero. The value shown is 1000
-			// divided by the count, so 4 packets show 250.
-			outgoingListView.Items[0].SubItems[2].Text = 0==outRatePackets?"0":(1000/outRatePackets).ToString();
+			// The timer ticks every second and the counts are reset below, so each is a per-second rate.
+			outgoingListView.Items[0].SubItems[2].Text = outRatePackets.ToString();
 			
 			outgoingListView.Items[1].SubItems[1].Text = outTotalBytes.ToString();
 			outgoingListView.Items[1].SubItems[2].Text = outRateBytes.ToString();
 			
 			
 			incomingListView.Items[0].SubItems[1].Text = inTotalPackets.ToString();
-			incomingListView.Items[0].SubItems[2].Text = 0==inRatePackets?"0":(1000/inRatePackets).ToString();
+			incomingListView.Items[0].SubItems[2].Text = inRatePackets.ToString();
 			
 			incomingListView.Items[1].SubItems[1].Text = inTotalBytes.ToString();
 			incomingListView.Items[1].SubItems[2].Text = inRateBytes.ToString();
