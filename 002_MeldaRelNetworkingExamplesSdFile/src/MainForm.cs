@@ -319,7 +319,7 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
 			this.Name = "MainForm";
 			this.Text = "Shared Dictionary File Swapper";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.MainForm_Load);
 			((System.ComponentModel.ISupportInitialize)(this.subscr)).EndInit();
 			this.ResumeLayout(false);
 
@@ -364,8 +364,8 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 		{
 			bool resumable = false;
 			bool pausable = false;
-			bool pauseable = false;
-			bool resumeable = false;
+			bool selectedResumable = false;
+			bool selectedPausable = false;
 			bool downloadable = false;
 			bool mayBeDeletable = listView1.SelectedItems.Count > 0;
 			// Toolbar buttons look at every transfer, because Pause and Resume act on all of them
@@ -384,18 +384,16 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 					&& (tag.FileTransfer.Status == FileTransferStatus.NotStarted || tag.FileTransfer.Status == FileTransferStatus.Cancelled || tag.FileTransfer.Status == FileTransferStatus.Completed)
 					)
 					downloadable = true;
-				// pauseable marks a selected paused transfer and drives the Resume menu item;
-				// resumeable marks a selected transferring one and drives the Pause menu item.
 				if (tag.FileTransfer.Status == FileTransferStatus.Paused)
-					pauseable = true;
+					selectedResumable = true;
 				else if (tag.FileTransfer.Status == FileTransferStatus.Transfering)
-					resumeable = true;
+					selectedPausable = true;
 
 			}
 			pauseToolBarButton.Enabled = pausable;	// Enables only if there is at least one transfer in progress.
-			pauseMenuItem.Enabled = resumeable;			// Enables only if there is at least one selected transfer in progress.
+			pauseMenuItem.Enabled = selectedPausable;	// Enables only if there is at least one selected transfer in progress.
 			resumeToolBarButton.Enabled = resumable;		// Enables only if there is a least one paused transfer.
-			resumeMenuItem.Enabled = pauseable;			// Enables only if there is at least one selected paused transfer.
+			resumeMenuItem.Enabled = selectedResumable;	// Enables only if there is at least one selected paused transfer.
 			deleteToolBarButton.Enabled = mayBeDeletable;	// Enables only if there is at least one selected transfer.
 			deleteMenuItem.Enabled = mayBeDeletable;
 			downloadToolBarButton.Enabled = downloadable;	// Enables only if at least one selected download is not in progress.
@@ -714,7 +712,7 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 			statusBar1.Text = @"Not Connected";
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			// Sets the initial button states before anything is selected or transferred.
 			EnableDisableToolbarButtons();
