@@ -766,7 +766,7 @@ namespace MeldaRel.Networking.Examples.SdFileSwap
 			{
 				f1 = new MainForm();
 				f1.Closed += new EventHandler(f1_Closed);
-				((System.Windows.Forms.Form)f1).Show();
+				f1.Show();
 
 				f2 = null;
 
