@@ -11,7 +11,7 @@ using MeldaRel.Networking.Examples.SdPerfMon;
 using Xunit;
 
 /// <summary>
-/// The jobs of the three programs, run through their own forms on this thread's message loop.
+/// What each of the three programs does, run through their own forms on this thread's message loop.
 /// </summary>
 public class ProgramTests : IDisposable
 {
